@@ -22,7 +22,7 @@ public sealed class ScoutMasterDamage : BaseUnityPlugin
     private void CacheLocalPlayer()
     {
         Character character = Character.localCharacter;
-        if (character == localCharacter)
+        if (character == localCharacter && localAfflictions != null)
         {
             return;
         }

@@ -120,10 +120,14 @@ public sealed class JobTests
     {
         Start<ScoutMasterDamage>();
         scene.Scoutmaster.currentTarget = scene.LocalPlayer;
+        CharacterAfflictions afflictions = scene.LocalPlayer.refs.afflictions;
+        scene.LocalPlayer.refs.afflictions = null;
         HostScene.Run(0.1f);
-        scene.LocalPlayer.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.3f);
+        scene.LocalPlayer.refs.afflictions = afflictions;
+        HostScene.Run(0.1f);
+        afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.3f);
 
-        Assert.Equal(1f, scene.LocalPlayer.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 4);
+        Assert.Equal(1f, afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 4);
     }
 
     [Fact]
