@@ -377,10 +377,10 @@ public sealed class NeverAloneHeartbeat : BaseUnityPlugin
         if (localCharacter != null && scoutmaster != null && scoutmasterCharacter != null && scoutmaster.currentTarget == localCharacter)
         {
             float scoutmasterDistance = Vector3.Distance(scoutmasterCharacter.Center, localCharacter.Center);
-            float oldT = Mathf.InverseLerp(ScoutmasterEffectStartDistance, ScoutmasterMaximumEffectDistance, scoutmasterDistance);
-            // The curve stays slower until close. At 27.5, oldT 0.5 becomes t about 0.44, giving
+            float linearT = Mathf.InverseLerp(ScoutmasterEffectStartDistance, ScoutmasterMaximumEffectDistance, scoutmasterDistance);
+            // The curve stays slower until close. At 27.5, linearT 0.5 becomes t about 0.44, giving
             // about 146 bpm and volume about 1.55.
-            float t = Mathf.Pow(oldT, 1.18f);
+            float t = Mathf.Pow(linearT, 1.18f);
             targetBpm = Mathf.Lerp(ScoutmasterFarBpm, ScoutmasterNearBpm, t);
             targetHeartbeatVolume = Mathf.Lerp(BaseHeartbeatVolume * 1.2f, MaximumHeartbeatVolume, t);
         }
