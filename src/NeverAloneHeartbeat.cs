@@ -11,11 +11,10 @@ using BepInEx;
 public sealed class NeverAloneHeartbeat : BaseUnityPlugin
 {
     /// <summary>
-    /// Breathing starts once the nearest living teammate is farther than this. The value is also
-    /// the 60 in the seconds-per-beat formula in PlayHeartbeatWhenReady, so changing it changes the
-    /// beat interval too.
+    /// Breathing starts once the nearest living teammate is farther than this.
     /// </summary>
     private const float SafeDistance = 60f;
+    private const float SecondsPerMinute = 60f;
     private const float BaseBpm = 52f;
     private const float ScoutmasterFarBpm = 72f;
     private const float ScoutmasterNearBpm = 240f;
@@ -362,7 +361,7 @@ public sealed class NeverAloneHeartbeat : BaseUnityPlugin
         heartbeatSource.PlayOneShot(heartbeatClip, currentHeartbeatVolume);
         // 60 / bpm gives seconds per beat: 52 bpm is about 1.15 s, and 240 bpm is 0.25 s. Unscaled
         // time keeps the rhythm independent of time scale.
-        float interval = SafeDistance / Mathf.Max(1f, currentBpm);
+        float interval = SecondsPerMinute / Mathf.Max(1f, currentBpm);
         nextBeatTime = Time.unscaledTime + interval;
     }
 
